@@ -46,6 +46,10 @@ namespace LevelHorizonEffect {
         // Name of submenu
         public static string SubmenuName => SubmenuNames.Photo;
 
+        public LevelHorizonEffectPlugin()
+            : base(StaticName, StaticIcon, SubmenuName, new GpuImageEffectOptions { Flags = EffectFlags.Configurable }) {
+        }
+
         // People do tend to click links to open them in the browser, so keep the focus off the RichTextBox items and on the OK button.
         private void rtb_LinkClicked(object sender, LinkClickedEventArgs e) {
             // The URL opens through the host's shell service instead of Process.Start, so the host

@@ -1,0 +1,41 @@
+// Does the host's part, as Paint.NET would: loads the effect, prints its menu entry, plugin info and
+// dialog for the image named on the command line.
+using System;
+using System.ComponentModel.Design;
+using System.Drawing;
+using System.Reflection;
+using LevelHorizonEffect;
+using PaintDotNet;
+using PaintDotNet.AppModel;
+using PaintDotNet.Effects;
+using PaintDotNet.IndirectUI;
+
+if (args.Length < 1) {
+    Console.Error.WriteLine("usage: Example <image>");
+    return 2;
+}
+
+var effect = new LevelHorizonEffectPlugin();
+Console.WriteLine($"{effect.SubMenuName} > {effect.Name}");
+var info = (IPluginSupportInfo)Activator.CreateInstance(effect.GetType().GetCustomAttribute<PluginSupportInfoAttribute>()!.Type)!;
+Console.WriteLine($"{info.DisplayName} {info.Version} by {info.Author}, {info.Copyright}, {info.WebsiteUri}");
+
+var services = new ServiceContainer();
+effect.Environment = new EffectEnvironment(new Bitmap(args[0]));
+effect.Services = services;
+var props = effect.CreatePropertyCollection();
+var ui = (TabContainerControlInfo)effect.CreateConfigUI(props);
+var window = effect.CreateWindowProperties();
+Console.WriteLine($"Window: {window[ControlInfoPropertyNames.WindowTitle].Value}");
+Console.WriteLine($"Help: {window[ControlInfoPropertyNames.WindowHelpContentType].Value} {window[ControlInfoPropertyNames.WindowHelpContent].Value}");
+foreach (TabPageControlInfo tab in ui.Tabs) {
+    Console.WriteLine($"[{tab.Text}]");
+    foreach (PropertyControlInfo control in tab.Children) {
+        // A check box shows its Description beside the box when its display name is blank.
+        string label = control.ControlValues.TryGetValue(ControlInfoPropertyNames.DisplayName, out object? name) ? (string)name! : "";
+        if (label.Length == 0 && control.ControlValues.TryGetValue(ControlInfoPropertyNames.Description, out object? description))
+            label = (string)description!;
+        Console.WriteLine($"  {control.Property.Name}: {control.ControlType} \"{label.Trim()}\"");
+    }
+}
+return 0;
