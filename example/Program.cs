@@ -1,17 +1,22 @@
 // Does the host's part, as Paint.NET would: loads the effect, prints its menu entry, plugin info and
-// dialog for the image named on the command line.
+// dialog for the image named on the command line, then renders the settings that follow it, as the
+// dialog would hand them on, to a PNG file.
 using System;
 using System.ComponentModel.Design;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using LevelHorizonEffect;
 using PaintDotNet;
 using PaintDotNet.AppModel;
 using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
+using PaintDotNet.Rendering;
 
 if (args.Length < 1) {
-    Console.Error.WriteLine("usage: Example <image>");
+    Console.Error.WriteLine("usage: Example <image> [<startX,startY> <endX,endY> <zoom> <preserve: true|false> <step: 1|2> <out.png>]");
     return 2;
 }
 
@@ -38,4 +43,19 @@ foreach (TabPageControlInfo tab in ui.Tabs) {
         Console.WriteLine($"  {control.Property.Name}: {control.ControlType} \"{label.Trim()}\"");
     }
 }
+if (args.Length < 7)
+    return 0;
+
+Vector2Double Position(string text) {
+    double[] xy = text.Split(',').Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+    return new Vector2Double(xy[0], xy[1]);
+}
+props[LevelHorizonEffectPlugin.PropertyNames.UpperLeft].Value = Position(args[1]);
+props[LevelHorizonEffectPlugin.PropertyNames.LowerRight].Value = Position(args[2]);
+props[LevelHorizonEffectPlugin.PropertyNames.Zoom].Value = double.Parse(args[3], CultureInfo.InvariantCulture);
+props[LevelHorizonEffectPlugin.PropertyNames.PreserveBG].Value = bool.Parse(args[4]);
+props[LevelHorizonEffectPlugin.PropertyNames.TabContainer].Value = new TabContainerState(int.Parse(args[5]) - 1);
+effect.SetToken(new PropertyBasedEffectConfigToken(props));
+effect.Render().Save(args[6], ImageFormat.Png);
+Console.WriteLine($"Wrote {args[6]}");
 return 0;

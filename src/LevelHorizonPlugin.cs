@@ -1,4 +1,7 @@
 using PaintDotNet;
+using PaintDotNet.Direct2D1;
+using PaintDotNet.Direct2D1.Effects;
+using IDeviceContext = PaintDotNet.Direct2D1.IDeviceContext;
 using PaintDotNet.Effects;
 using PaintDotNet.Effects.Gpu;
 using PaintDotNet.Imaging;
@@ -8,6 +11,7 @@ using PaintDotNet.Rendering;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Numerics;
 using System.Reflection;
 using System.Windows.Forms;
 using System.IO;
@@ -309,5 +313,44 @@ namespace LevelHorizonEffect {
             base.OnSetToken(token);
         }
 
+        protected override IDeviceImage OnCreateOutput(IDeviceContext deviceContext) {
+            Rectangle bounds = (Rectangle)Environment.Selection.RenderBounds;
+            PointF start = ToPoint(UpperLeft, bounds), end = ToPoint(LowerRight, bounds);
+            if (StepShowing == 0) {
+                // Step 1: the source with the marked line drawn over it.
+                ICommandList marked = deviceContext.CreateCommandList();
+                deviceContext.SetTarget(marked);
+                deviceContext.DrawImage(Environment.SourceImage);
+                deviceContext.DrawLine(start, end, Color.Red, 2);
+                deviceContext.SetTarget(null);
+                marked.Close();
+                return marked;
+            }
+
+            // Step 2: the line's angle, folded into (-90, 90] so that the order of the marks doesn't
+            // matter; a line of no length gives 0 and so no turn.
+            double angle = Math.Atan2(end.Y - start.Y, end.X - start.X) * 180 / Math.PI;
+            if (angle <= -90) angle += 180;
+            else if (angle > 90) angle -= 180;
+            double turn;
+            if (Math.Abs(angle) <= 45) {
+                direction = "horizontal";
+                turn = -angle;
+            }
+            else {
+                direction = "vertical";
+                turn = Math.Sign(angle) * 90 - angle;
+            }
+
+            Vector2 centre = new Vector2(bounds.X + bounds.Width / 2f, bounds.Y + bounds.Height / 2f);
+            Matrix3x2 transform = Matrix3x2.CreateRotation((float)(turn * Math.PI / 180), centre) * Matrix3x2.CreateScale((float)Zoom, centre);
+            IDeviceImage turned = new AffineTransformEffect(deviceContext, Environment.SourceImage, transform);
+            return PreserveBG ? new CompositeEffect(deviceContext, Environment.SourceImage, turned) : turned;
+        }
+
+        // Positions run from -1 to 1 across the selection's render bounds.
+        private static PointF ToPoint(Vector2Double position, Rectangle bounds) {
+            return new PointF((float)(bounds.Left + (position.X + 1) / 2 * bounds.Width), (float)(bounds.Top + (position.Y + 1) / 2 * bounds.Height));
+        }
     }
 }

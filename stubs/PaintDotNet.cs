@@ -1,11 +1,16 @@
 // Stand-in for Paint.NET's plug-in API, not Paint.NET itself. Paint.NET is a Windows host program
 // that no registry serves; this assembly holds only the PaintDotNet.* types and members that the
 // Level Horizon plug-in uses, keeps what the plug-in sets so that a host can read it back, and gives
-// the host (example/, tests/) public entry points to the effect's protected steps.
+// the host (example/, tests/) public entry points to the effect's protected steps. Its Direct2D
+// renderer is a plain stand-in that draws with System.Drawing, each image a bitmap of the canvas.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Linq;
+using System.Numerics;
+using PaintDotNet.Direct2D1;
+using IDeviceContext = PaintDotNet.Direct2D1.IDeviceContext;
 using PaintDotNet.Effects;
 using PaintDotNet.Imaging;
 using PaintDotNet.IndirectUI;
@@ -162,18 +167,14 @@ namespace PaintDotNet.Effects {
 
     // What the host hands the effect: the source image, the whole of it selected.
     public sealed class EffectEnvironment {
-        private readonly SourceBitmap source;
+        private readonly DeviceBitmap source;
         public EffectEnvironment(Bitmap source) {
-            this.source = new SourceBitmap(source);
+            this.source = new DeviceBitmap(source);
             Selection = new EffectSelection(new RectInt32(0, 0, source.Width, source.Height));
         }
         public EffectSelection Selection { get; }
+        public IDeviceImage SourceImage => source;
         public IEffectInputBitmap<ColorBgra32> GetSourceBitmapBgra32() => source;
-
-        private sealed class SourceBitmap : IEffectInputBitmap<ColorBgra32> {
-            public SourceBitmap(Bitmap bitmap) { Bitmap = bitmap; }
-            public Bitmap Bitmap { get; }
-        }
     }
 
     public class PropertyBasedEffectConfigToken {
@@ -208,11 +209,21 @@ namespace PaintDotNet.Effects.Gpu {
         protected abstract ControlInfo OnCreateConfigUI(PropertyCollection props);
         protected virtual void OnCustomizeConfigUIWindowProperties(PropertyCollection props) { }
         protected virtual void OnSetToken(PropertyBasedEffectConfigToken token) { Token = token; }
+        protected abstract IDeviceImage OnCreateOutput(IDeviceContext deviceContext);
 
         // The host's side: what Paint.NET calls while it shows the dialog and renders.
         public PropertyCollection CreatePropertyCollection() => OnCreatePropertyCollection();
         public ControlInfo CreateConfigUI(PropertyCollection props) => OnCreateConfigUI(props);
         public void SetToken(PropertyBasedEffectConfigToken token) => OnSetToken(token);
+
+        // Renders the effect's output onto a transparent canvas of the source's size.
+        public Bitmap Render() {
+            var deviceContext = new DeviceContext(((DeviceBitmap)Environment.SourceImage).Bitmap.Size);
+            Bitmap canvas = deviceContext.CreateBitmap();
+            using (Graphics graphics = Graphics.FromImage(canvas))
+                DeviceContext.Draw(graphics, OnCreateOutput(deviceContext));
+            return canvas;
+        }
 
         public PropertyCollection CreateWindowProperties() {
             var props = new PropertyCollection(new Property[] {
@@ -222,6 +233,76 @@ namespace PaintDotNet.Effects.Gpu {
             });
             OnCustomizeConfigUIWindowProperties(props);
             return props;
+        }
+    }
+}
+
+namespace PaintDotNet.Direct2D1 {
+    public interface IDeviceImage { }
+
+    public interface ICommandList : IDeviceImage {
+        void Close();
+    }
+
+    public interface IDeviceContext {
+        ICommandList CreateCommandList();
+        void SetTarget(IDeviceImage? target);
+        void DrawImage(IDeviceImage image);
+        void DrawLine(PointF point0, PointF point1, Color color, float strokeWidth);
+    }
+
+    // The stand-in's one kind of image: a bitmap, drawn at once rather than recorded.
+    public class DeviceBitmap : ICommandList, IEffectInputBitmap<ColorBgra32> {
+        public DeviceBitmap(Bitmap bitmap) { Bitmap = bitmap; }
+        public Bitmap Bitmap { get; }
+        public void Close() { }
+    }
+
+    public sealed class DeviceContext : IDeviceContext {
+        private readonly Size size;
+        private Graphics? target;
+        public DeviceContext(Size size) { this.size = size; }
+
+        public Bitmap CreateBitmap() => new Bitmap(size.Width, size.Height);
+        public ICommandList CreateCommandList() => new DeviceBitmap(CreateBitmap());
+
+        public void SetTarget(IDeviceImage? target) {
+            this.target?.Dispose();
+            this.target = target is null ? null : Graphics.FromImage(((DeviceBitmap)target).Bitmap);
+        }
+
+        public void DrawImage(IDeviceImage image) => Draw(target!, image);
+
+        public void DrawLine(PointF point0, PointF point1, Color color, float strokeWidth) {
+            using var pen = new Pen(color, strokeWidth);
+            target!.DrawLine(pen, point0, point1);
+        }
+
+        // Pixel for pixel, whatever resolution the bitmap's file gave it.
+        public static void Draw(Graphics graphics, IDeviceImage image) {
+            Bitmap bitmap = ((DeviceBitmap)image).Bitmap;
+            graphics.DrawImage(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+        }
+    }
+}
+
+namespace PaintDotNet.Direct2D1.Effects {
+    public sealed class AffineTransformEffect : DeviceBitmap {
+        public AffineTransformEffect(IDeviceContext deviceContext, IDeviceImage input, Matrix3x2 transform)
+            : base(((DeviceContext)deviceContext).CreateBitmap()) {
+            using Graphics graphics = Graphics.FromImage(Bitmap);
+            graphics.Transform = new Matrix(transform.M11, transform.M12, transform.M21, transform.M22, transform.M31, transform.M32);
+            DeviceContext.Draw(graphics, input);
+        }
+    }
+
+    // Draws source over destination.
+    public sealed class CompositeEffect : DeviceBitmap {
+        public CompositeEffect(IDeviceContext deviceContext, IDeviceImage destination, IDeviceImage source)
+            : base(((DeviceContext)deviceContext).CreateBitmap()) {
+            using Graphics graphics = Graphics.FromImage(Bitmap);
+            DeviceContext.Draw(graphics, destination);
+            DeviceContext.Draw(graphics, source);
         }
     }
 }
