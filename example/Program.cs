@@ -1,6 +1,6 @@
 // Does the host's part, as Paint.NET would: loads the effect, prints its menu entry, plugin info and
-// dialog for the image named on the command line, then renders the settings that follow it, as the
-// dialog would hand them on, to a PNG file.
+// dialog for the image named on the command line, then opens the help window (help) or renders the
+// settings that follow the image, as the dialog would hand them on, to a PNG file.
 using System;
 using System.ComponentModel.Design;
 using System.Drawing;
@@ -8,6 +8,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using LevelHorizonEffect;
 using PaintDotNet;
 using PaintDotNet.AppModel;
@@ -16,7 +17,7 @@ using PaintDotNet.IndirectUI;
 using PaintDotNet.Rendering;
 
 if (args.Length < 1) {
-    Console.Error.WriteLine("usage: Example <image> [<startX,startY> <endX,endY> <zoom> <preserve: true|false> <step: 1|2> <out.png>]");
+    Console.Error.WriteLine("usage: Example <image> [help | <startX,startY> <endX,endY> <zoom> <preserve: true|false> <step: 1|2> <out.png>]");
     return 2;
 }
 
@@ -26,6 +27,7 @@ var info = (IPluginSupportInfo)Activator.CreateInstance(effect.GetType().GetCust
 Console.WriteLine($"{info.DisplayName} {info.Version} by {info.Author}, {info.Copyright}, {info.WebsiteUri}");
 
 var services = new ServiceContainer();
+services.AddService(typeof(IShellService), new ConsoleShellService());
 effect.Environment = new EffectEnvironment(new Bitmap(args[0]));
 effect.Services = services;
 var props = effect.CreatePropertyCollection();
@@ -43,6 +45,10 @@ foreach (TabPageControlInfo tab in ui.Tabs) {
         Console.WriteLine($"  {control.Property.Name}: {control.ControlType} \"{label.Trim()}\"");
     }
 }
+if (args.Length == 2 && args[1] == "help") {
+    effect.ClickHelpButton(null, window[ControlInfoPropertyNames.WindowHelpContent].Value);
+    return 0;
+}
 if (args.Length < 7)
     return 0;
 
@@ -59,3 +65,8 @@ effect.SetToken(new PropertyBasedEffectConfigToken(props));
 effect.Render().Save(args[6], ImageFormat.Png);
 Console.WriteLine($"Wrote {args[6]}");
 return 0;
+
+// There is no browser here: the address is printed.
+class ConsoleShellService : IShellService {
+    public void LaunchUrl(IWin32Window? owner, string url) => Console.WriteLine($"LaunchUrl: {url}");
+}

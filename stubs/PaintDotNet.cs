@@ -9,6 +9,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Numerics;
+using System.Reflection;
 using PaintDotNet.Direct2D1;
 using IDeviceContext = PaintDotNet.Direct2D1.IDeviceContext;
 using PaintDotNet.Effects;
@@ -215,6 +216,11 @@ namespace PaintDotNet.Effects.Gpu {
         public PropertyCollection CreatePropertyCollection() => OnCreatePropertyCollection();
         public ControlInfo CreateConfigUI(PropertyCollection props) => OnCreateConfigUI(props);
         public void SetToken(PropertyBasedEffectConfigToken token) => OnSetToken(token);
+
+        // When the Help button of an effect with its own help is pressed, Paint.NET calls the
+        // effect's private OnWindowHelpButtonClicked with the window's help content.
+        public void ClickHelpButton(System.Windows.Forms.IWin32Window? owner, object? helpContent) =>
+            GetType().GetMethod("OnWindowHelpButtonClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(this, new[] { owner, helpContent });
 
         // Renders the effect's output onto a transparent canvas of the source's size.
         public Bitmap Render() {
