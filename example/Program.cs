@@ -46,7 +46,7 @@ foreach (TabPageControlInfo tab in ui.Tabs) {
     }
 }
 if (args.Length == 2 && args[1] == "help") {
-    effect.ClickHelpButton(null, window[ControlInfoPropertyNames.WindowHelpContent].Value);
+    effect.ClickHelpButton(null, window);
     return 0;
 }
 if (args.Length < 7)

@@ -197,7 +197,8 @@ namespace LevelHorizonEffect {
             props[ControlInfoPropertyNames.WindowTitle].Value = "ElvoZa's Level Horizon/Plumb Bob v6.0";
 
             // These lines configure the window's Help content.
-            props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.Rtf;
+            // CustomViaCallback: the Help button calls OnWindowHelpButtonClicked with the content.
+            props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.CustomViaCallback;
 
             // Specify that the content is an embedded resource
             props[ControlInfoPropertyNames.WindowHelpContent].Value = "LevelHorizonEffect.LevelHorizon.rtz";

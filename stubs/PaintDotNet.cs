@@ -115,7 +115,7 @@ namespace PaintDotNet.IndirectUI {
 
     public enum PropertyControlType { PanAndZoom, Slider, CheckBox }
 
-    public enum WindowHelpContentType { Rtf }
+    public enum WindowHelpContentType { Rtf, CustomViaCallback }
 
     public enum ControlInfoPropertyNames {
         WindowTitle, WindowHelpContentType, WindowHelpContent, DisplayName, Description, ShowResetButton, DecimalPlaces,
@@ -217,10 +217,19 @@ namespace PaintDotNet.Effects.Gpu {
         public ControlInfo CreateConfigUI(PropertyCollection props) => OnCreateConfigUI(props);
         public void SetToken(PropertyBasedEffectConfigToken token) => OnSetToken(token);
 
-        // When the Help button of an effect with its own help is pressed, Paint.NET calls the
-        // effect's private OnWindowHelpButtonClicked with the window's help content.
-        public void ClickHelpButton(System.Windows.Forms.IWin32Window? owner, object? helpContent) =>
-            GetType().GetMethod("OnWindowHelpButtonClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(this, new[] { owner, helpContent });
+        // The Help button: with CustomViaCallback, Paint.NET calls the effect's private
+        // OnWindowHelpButtonClicked with the window's help content; with Rtf, it shows that content
+        // itself as the help text.
+        public void ClickHelpButton(System.Windows.Forms.IWin32Window? owner, PropertyCollection window) {
+            object? helpContent = window[ControlInfoPropertyNames.WindowHelpContent].Value;
+            if (window[ControlInfoPropertyNames.WindowHelpContentType].Value is WindowHelpContentType.CustomViaCallback) {
+                GetType().GetMethod("OnWindowHelpButtonClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(this, new[] { owner, helpContent });
+                return;
+            }
+            using var form = new System.Windows.Forms.Form { Text = Name + " - Help" };
+            form.Controls.Add(new System.Windows.Forms.RichTextBox { Dock = System.Windows.Forms.DockStyle.Fill, Rtf = (string)helpContent! });
+            form.ShowDialog(owner);
+        }
 
         // Renders the effect's output onto a transparent canvas of the source's size.
         public Bitmap Render() {

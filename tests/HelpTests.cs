@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows.Forms;
 using LevelHorizonEffect;
-using PaintDotNet.IndirectUI;
 using Xunit;
 
 public class HelpTests {
@@ -27,7 +26,7 @@ public class HelpTests {
             }
         };
         timer.Start();
-        effect.ClickHelpButton(null, effect.CreateWindowProperties()[ControlInfoPropertyNames.WindowHelpContent].Value);
+        effect.ClickHelpButton(null, effect.CreateWindowProperties());
         Assert.EndsWith("- Help", title);
         Assert.Contains("Step 1: Mark Horizon", text);
         Assert.Contains("https://www.ElvoZa.com/pdn", text);

@@ -35,7 +35,7 @@ public class PluginTests {
         Assert.Equal("Preserve background", ((PropertyControlInfo)ui.Tabs[1].Children[1]).ControlValues[ControlInfoPropertyNames.Description]);
         var window = effect.CreateWindowProperties();
         Assert.Equal("ElvoZa's Level Horizon/Plumb Bob v6.0", window[ControlInfoPropertyNames.WindowTitle].Value);
-        Assert.Equal(WindowHelpContentType.Rtf, window[ControlInfoPropertyNames.WindowHelpContentType].Value);
+        Assert.Equal(WindowHelpContentType.CustomViaCallback, window[ControlInfoPropertyNames.WindowHelpContentType].Value);
         Assert.Equal("LevelHorizonEffect.LevelHorizon.rtz", window[ControlInfoPropertyNames.WindowHelpContent].Value);
     }
 }
