@@ -302,8 +302,8 @@ namespace LevelHorizonEffect {
         }
 
         protected override void OnSetToken(PropertyBasedEffectConfigToken token) {
-            UpperLeft = ((Vector2DoubleAsPairProperty)token.GetProperty<DoubleVectorProperty>(PropertyNames.UpperLeft)).Value;
-            LowerRight = ((Vector2DoubleAsPairProperty)token.GetProperty<DoubleVectorProperty>(PropertyNames.LowerRight)).Value;
+            UpperLeft = token.GetProperty<DoubleVectorProperty>(PropertyNames.UpperLeft).Value;
+            LowerRight = token.GetProperty<DoubleVectorProperty>(PropertyNames.LowerRight).Value;
             Zoom = ((Property<double>)token.GetProperty<DoubleProperty>(PropertyNames.Zoom)).Value;
             PreserveBG = ((Property<bool>)token.GetProperty<BooleanProperty>(PropertyNames.PreserveBG)).Value;
             // 0 means Step 1 is open and 1 means Step 2, following the order the tabs are added

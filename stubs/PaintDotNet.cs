@@ -88,11 +88,7 @@ namespace PaintDotNet.PropertySystem {
         public BooleanProperty(object name, bool defaultValue) : base(name, defaultValue) { }
     }
 
-    public class Vector2DoubleAsPairProperty : Property<Vector2Double> {
-        public Vector2DoubleAsPairProperty(object name, Vector2Double defaultValue) : base(name, defaultValue) { }
-    }
-
-    public sealed class DoubleVectorProperty : Vector2DoubleAsPairProperty {
+    public sealed class DoubleVectorProperty : Property<Vector2Double> {
         public DoubleVectorProperty(object name, Vector2Double defaultValue, Vector2Double minValue, Vector2Double maxValue) : base(name, defaultValue) { }
     }
 
