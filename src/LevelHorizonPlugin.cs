@@ -23,9 +23,9 @@ using System.ComponentModel;
 
 namespace LevelHorizonEffect {
     public class PluginSupportInfo : IPluginSupportInfo {
-        public string Author { get { return ((AssemblyCopyrightAttribute)GetType().Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()).Copyright; } }
-        public string Copyright { get { return ((AssemblyDescriptionAttribute)GetType().Assembly.GetCustomAttribute<AssemblyDescriptionAttribute>()).Description; } }
-        public string DisplayName { get { return ((AssemblyProductAttribute)GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>()).Product; } }
+        public string Author { get { return GetType().Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright; } }
+        public string Copyright { get { return GetType().Assembly.GetCustomAttribute<AssemblyDescriptionAttribute>().Description; } }
+        public string DisplayName { get { return GetType().Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product; } }
         public Version? Version { get { return GetType().Assembly.GetName().Version; } }
         public Uri? WebsiteUri { get { return new Uri("https://www.ElvoZa.com/pdn"); } }
     }
@@ -162,14 +162,14 @@ namespace LevelHorizonEffect {
                 // Location is for the 564x392 client size; the anchor then keeps the button at
                 // that distance from the bottom-right corner when the form is resized.
                 btn_HelpBoxOKButton.Location = new Point(472, 359);      // Not an "anchor" just right/bottom location
-                btn_HelpBoxOKButton.Anchor = (AnchorStyles)(AnchorStyles.Right | AnchorStyles.Bottom);
+                btn_HelpBoxOKButton.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
                 frm.Controls.Add(btn_HelpBoxOKButton);
 
                 rtb_HelpBox = new RichTextBox();
                 // Height leaves 42 pixels under the text box for the OK button row.
                 rtb_HelpBox.Size = new Size(564, 350);
                 rtb_HelpBox.Location = new Point(0, 0);
-                rtb_HelpBox.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right | AnchorStyles.Bottom);
+                rtb_HelpBox.Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right | AnchorStyles.Bottom;
                 rtb_HelpBox.DetectUrls = true;
                 rtb_HelpBox.WordWrap = true;
                 rtb_HelpBox.ScrollBars = RichTextBoxScrollBars.ForcedVertical;
@@ -304,11 +304,11 @@ namespace LevelHorizonEffect {
         protected override void OnSetToken(PropertyBasedEffectConfigToken token) {
             UpperLeft = token.GetProperty<DoubleVectorProperty>(PropertyNames.UpperLeft).Value;
             LowerRight = token.GetProperty<DoubleVectorProperty>(PropertyNames.LowerRight).Value;
-            Zoom = ((Property<double>)token.GetProperty<DoubleProperty>(PropertyNames.Zoom)).Value;
-            PreserveBG = ((Property<bool>)token.GetProperty<BooleanProperty>(PropertyNames.PreserveBG)).Value;
+            Zoom = token.GetProperty<DoubleProperty>(PropertyNames.Zoom).Value;
+            PreserveBG = token.GetProperty<BooleanProperty>(PropertyNames.PreserveBG).Value;
             // 0 means Step 1 is open and 1 means Step 2, following the order the tabs are added
             // in.
-            StepShowing = ((Property<PaintDotNet.IndirectUI.TabContainerState>)token.GetProperty<TabContainerStateProperty>(PropertyNames.TabContainer)).Value.SelectedTabIndex;
+            StepShowing = token.GetProperty<TabContainerStateProperty>(PropertyNames.TabContainer).Value.SelectedTabIndex;
             // The base class stores the token, so the fields must be read first or as here before
             // any render uses them.
             base.OnSetToken(token);
