@@ -104,8 +104,7 @@ namespace LevelHorizonEffect {
                 // GZipStream.Read may return fewer bytes than asked, so keep reading until the
                 // buffer is full or the stream ends.
                 while (pos < spannedBuffer.Length) {
-                    var sliced = spannedBuffer.Slice(pos);
-                    int read = gStream.Read(sliced);
+                    int read = gStream.Read(spannedBuffer.Slice(pos));
                     if (read == 0)
                         break;
 
@@ -117,11 +116,10 @@ namespace LevelHorizonEffect {
 
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent) {
             var assm = Assembly.GetExecutingAssembly();
-            string resName = helpContent;
             var rtzStr = "";
             // The resource name is the full manifest name, namespace included; a wrong name gives
             // a null stream, and the StreamReader then throws.
-            using (var stream = assm.GetManifestResourceStream(resName))
+            using (var stream = assm.GetManifestResourceStream(helpContent))
             using (StreamReader reader = new StreamReader(stream)) {
                 rtzStr = reader.ReadToEnd();
             }
@@ -271,7 +269,7 @@ namespace LevelHorizonEffect {
             uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.UpDownIncrementX, 0.01);
             uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.SliderSmallChangeY, 0.05);
             uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.SliderLargeChangeY, 0.25);
-            uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.UpDownIncrementY, 0.01); ;
+            uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.UpDownIncrementY, 0.01);
             uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.DecimalPlaces, 3);
             // Using the source image as underlay lets the user place points on the actual picture.
             uiTabContainer.SetPropertyControlValue(PropertyNames.UpperLeft, ControlInfoPropertyNames.StaticImageUnderlay, sourceInput);
